@@ -1,0 +1,63 @@
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace USSDPolling.Tests
+{
+    public class ProgramTests
+    {
+        static readonly string Root = Path.GetFullPath(Path.Combine(System.AppContext.BaseDirectory, "../../../../.."));
+        static readonly string Exe = Path.Combine(Root, "src/bin/Debug/net48/USSDPolling.exe");
+
+        // Runs the built exe under mono as a user would, with standard input closed.
+        internal static string Run(string? preload, params string[] args)
+        {
+            var start = new ProcessStartInfo("mono") { RedirectStandardOutput = true, RedirectStandardInput = true };
+            start.ArgumentList.Add(Exe);
+            foreach (var arg in args) start.ArgumentList.Add(arg);
+            start.Environment["LANG"] = "C.UTF-8";
+            if (preload != null) start.Environment["LD_PRELOAD"] = preload;
+            using var process = Process.Start(start)!;
+            process.StandardInput.Close();
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return output.Replace("\r\n", "\n");
+        }
+
+        [Fact]
+        public void NoArgumentsShowsEnglishInstruction()
+        {
+            string output = Run(null);
+            Assert.StartsWith("Application for polling 3G modem by means of USSD commands", output);
+            Assert.Contains("\nSyntax:\tUSSDPolling [/r] COMx UC1 [UC2]...[UCn]\n", output);
+            Assert.EndsWith("\nPress Enter to exit...\n", output);
+        }
+
+        [Fact]
+        public void SlashRShowsRussianInstruction()
+        {
+            string output = Run(null, "/r");
+            Assert.StartsWith("Программа опроса 3G модема при помощи USSD команд", output);
+            Assert.EndsWith("\nPress Enter to exit...\n", output);
+        }
+
+        [Fact]
+        public void SingleArgumentAsksForTwoAndShowsInstruction()
+        {
+            string output = Run(null, "COM1");
+            Assert.StartsWith("You need to specify at least two parameters: port number and USSD command.\n\nApplication for polling 3G modem", output);
+            Assert.EndsWith("\nPress Enter to exit...\n", output);
+        }
+
+        [Fact]
+        public void MissingPortListsSystemPorts()
+        {
+            string output = Run(null, "COM99", "*100#");
+            Assert.StartsWith("Port 'COM99' not present in the system\n\nIn the system present following ports:\n", output);
+            foreach (string port in Directory.GetFiles("/dev", "tty*"))
+                if (port.StartsWith("/dev/ttyS") || port.StartsWith("/dev/ttyUSB") || port.StartsWith("/dev/ttyACM"))
+                    Assert.Contains("\t" + port + "\n", output);
+            Assert.EndsWith("\nPress Enter to exit...\n", output);
+        }
+    }
+}
