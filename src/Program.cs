@@ -57,16 +57,16 @@ namespace ComPortPolling
                     {
                         if (i == 0)
                         {
-                            // Upper-cased because the match against GetPortNames below is
-                            // case-sensitive.
+                            // Upper-cased and compared with each system name upper-cased, so the
+                            // match ignores case; the port is opened under the system's own name.
                             portname = strCommand.Trim().ToUpper();
                             foreach (string pn in portnames)
                             {
-                                if (portname == pn)
+                                if (portname == pn.ToUpper())
                                 {
                                     workingPort = new SerialPort();
 
-                                    workingPort.PortName = portname;
+                                    workingPort.PortName = pn;
                                     workingPort.WriteTimeout = 500;
                                     workingPort.ReadTimeout = 500;
                                     workingPort.BaudRate = 115000;

@@ -59,5 +59,23 @@ namespace USSDPolling.Tests
                     Assert.Contains("\t" + port + "\n", output);
             Assert.EndsWith("\nPress Enter to exit...\n", output);
         }
+
+        [Fact]
+        public void PollingPrintsEachCodeWithDecodedReply()
+        {
+            const string port = "/dev/ttyUSB9";
+            var modem = Process.Start("python3", new[] { Path.Combine(Root, "stubs/modem.py"), port, "*100#=Balance 125.50", "*102#=Остаток 1024 МБ" })!;
+            try
+            {
+                for (int wait = 0; new FileInfo(port).LinkTarget == null && wait < 300; wait++) System.Threading.Thread.Sleep(100);
+                string output = Run(Path.Combine(Root, "stubs/modemlines.so"), port.ToLower(), "*100#", "*102#", "*999#");
+                Assert.EndsWith("\nCommand: *100#\nBalance 125.50\n\nCommand: *102#\nОстаток 1024 МБ\n\nCommand: *999#\n\n\nPress Enter to exit...\n", output);
+            }
+            finally
+            {
+                Process.Start("kill", modem.Id.ToString())!.WaitForExit();
+                modem.WaitForExit();
+            }
+        }
     }
 }
