@@ -1,6 +1,7 @@
 using System;
 using System.IO.Ports;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace ComPortPolling
@@ -194,6 +195,10 @@ namespace ComPortPolling
             if (strValues.Length < 2) return result;
 
             modemAnswer = strValues[1];
+
+            // Text that isn't whole groups of four hex digits (a modem answering in plain text, or
+            // a reply cut short) is shown as it came.
+            if (!Regex.IsMatch(modemAnswer, @"\A([0-9A-Fa-f]{4})*\z")) return modemAnswer.ToCharArray();
 
             int temp = 0;
 

@@ -64,12 +64,13 @@ namespace USSDPolling.Tests
         public void PollingPrintsEachCodeWithDecodedReply()
         {
             const string port = "/dev/ttyUSB9";
-            var modem = Process.Start("python3", new[] { Path.Combine(Root, "stubs/modem.py"), port, "*100#=Balance 125.50", "*102#=Остаток 1024 МБ" })!;
+            var modem = Process.Start("python3", new[] { Path.Combine(Root, "stubs/modem.py"), port, "*100#=Balance 125.50", "*102#=Остаток 1024 МБ", "*105#:Balance 7.5", "*106#:Paid 7.5 rub" })!;
             try
             {
                 for (int wait = 0; new FileInfo(port).LinkTarget == null && wait < 300; wait++) System.Threading.Thread.Sleep(100);
-                string output = Run(Path.Combine(Root, "stubs/modemlines.so"), port.ToLower(), "*100#", "*102#", "*999#");
-                Assert.EndsWith("\nCommand: *100#\nBalance 125.50\n\nCommand: *102#\nОстаток 1024 МБ\n\nCommand: *999#\n\n\nPress Enter to exit...\n", output);
+                string output = Run(Path.Combine(Root, "stubs/modemlines.so"), port.ToLower(), "*100#", "*105#", "*106#", "*102#", "*999#");
+                // A reply in plain text, whatever its length, is shown as it came and polling goes on.
+                Assert.EndsWith("\nCommand: *100#\nBalance 125.50\n\nCommand: *105#\nBalance 7.5\n\nCommand: *106#\nPaid 7.5 rub\n\nCommand: *102#\nОстаток 1024 МБ\n\nCommand: *999#\n\n\nPress Enter to exit...\n", output);
             }
             finally
             {
