@@ -200,26 +200,26 @@ namespace ComPortPolling
             // a reply cut short) is shown as it came.
             if (!Regex.IsMatch(modemAnswer, @"\A([0-9A-Fa-f]{4})*\z")) return modemAnswer.ToCharArray();
 
-            int temp = 0;
+            int count = 0;
 
             // Each character arrives as four hex digits, so "00420043" gives 2 groups.
             strValues = new string[modemAnswer.Length / 4];
 
             for (int i = 0; i < modemAnswer.Length; i += 4)
             {
-                strValues[temp] = modemAnswer.Substring(i, 4);
-                temp++;
+                strValues[count] = modemAnswer.Substring(i, 4);
+                count++;
             }
 
-			result = new char[temp];
-			temp = 0;
+			result = new char[count];
+			count = 0;
     			
 			foreach (string str in strValues)
 			{
 				// Each 4-digit group is read as one UTF-16 code unit, e.g. "0042" -> 0x42 -> 'B'
 				// and "0430" -> 0x430 -> Cyrillic 'а'.
-				result[temp] = (char)Convert.ToInt16(str, 16);
-				temp += 1;
+				result[count] = (char)Convert.ToInt16(str, 16);
+				count += 1;
 			}
 
 	        return result;
